@@ -1,0 +1,6 @@
+namespace TRobot.temp.update
+{
+    class empty
+    {
+    }
+}
