@@ -122,7 +122,9 @@ namespace TRobot
                         if (pr[i].ProcessName.ToLower().Contains("geckodriver"))
                             pr[i].Kill();
                     }
+#if NETCOREAPP
                     Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
                     
@@ -155,7 +157,7 @@ namespace TRobot
         static Mutex mutex = new Mutex(true, "{4b4f575c-d585-45f0-a847-e567b19bda7a}");
          static string testurl = "";
 
-        static string str_UpdatePath = Path.Combine(Application.StartupPath, "temp\\Update");
+        static string str_UpdatePath = Path.Combine(Application.StartupPath, "temp\\update");
         private static Boolean ExeVersionKontrol()
         {
             ProcessStartInfo pInfo;
@@ -169,7 +171,7 @@ namespace TRobot
                 catch { }
                 if (Directory.Exists(str_UpdatePath) == false)
                     Directory.CreateDirectory(str_UpdatePath);
-                var url = "https://updates.example/trobot_update/trobot." + (versiyon + 1).ToString() + ".zip";
+                var url = Properties.Settings.Default.UpdateUrl + "trobot." + (versiyon + 1).ToString() + ".zip";
              
                 WebClient wc = new WebClient();
                 wc.DownloadFile(new Uri(url), str_UpdatePath + "\\trobot.zip");
@@ -199,7 +201,7 @@ namespace TRobot
             { 
 
             }
-            pInfo = new ProcessStartInfo(Application.StartupPath + @"\Trobot_Updater.exe");
+            pInfo = new ProcessStartInfo(Path.Combine(Application.StartupPath, "Trobot_Updater.exe"));
             Process.Start(pInfo);
             
             return true;
