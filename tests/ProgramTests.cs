@@ -49,9 +49,9 @@ namespace TRobot.Tests
             return port;
         }
 
-        static Process Run(string file, string arguments, string directory = null)
+        static Process Run(string file, string arguments)
         {
-            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = directory ?? "" };
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             return Process.Start(info);
         }
 
