@@ -29,7 +29,10 @@ namespace TRobot.Tests
         public void Dispose()
         {
             if (trobot != null && !trobot.HasExited)
+            {
                 trobot.Kill();
+                trobot.WaitForExit();
+            }
             Directory.Delete(dir, true);
         }
 
@@ -67,7 +70,11 @@ namespace TRobot.Tests
         static string Windows()
         {
             using (Process xwininfo = Run("xwininfo", "-root -tree"))
-                return xwininfo.StandardOutput.ReadToEnd();
+            {
+                string tree = xwininfo.StandardOutput.ReadToEnd();
+                xwininfo.WaitForExit();
+                return tree;
+            }
         }
 
         string Log()
@@ -84,42 +91,53 @@ namespace TRobot.Tests
             return false;
         }
 
-        void WaitForMainWindow(string title)
+        // Under Mono, TRobot's scan of all processes ends with an exception when one of them exits during it:
+        // the tests wait for each process they end, and run xwininfo only after the log line that follows the scan.
+        void WaitForMainWindow(string title, string logLine)
         {
+            Assert.True(WaitFor(() => Log().Contains(logLine)), "no " + logLine + " line");
             Assert.True(WaitFor(() => Windows().Contains("\"" + title + "\"")), "no window titled " + title);
         }
 
-        // Answers the message box with Return; true when TRobot then ends without having opened its main window.
+        // Answers the message box with Return, again while it stands (a key pressed before it has the focus is lost);
+        // true when TRobot then ends without having opened its main window.
         bool AnswerMessageAndEndWithoutMainWindow()
         {
-            Assert.True(WaitFor(() => Windows().Contains("\"OK\"")), "no message box");
-            using (Run("xdotool", "key Return")) { }
-            bool mainWindow = false;
-            Assert.True(WaitFor(() => (mainWindow |= Windows().Contains("\"Trobot - ")) || trobot.HasExited));
-            return !mainWindow && trobot.HasExited;
+            bool message = false, mainWindow = false;
+            Assert.True(WaitFor(() =>
+            {
+                string windows = Windows();
+                if (windows.Contains("\"OK\""))
+                {
+                    message = true;
+                    using (Process xdotool = Run("xdotool", "key Return"))
+                        xdotool.WaitForExit();
+                }
+                mainWindow |= windows.Contains("\"Trobot - ");
+                return mainWindow || trobot.HasExited;
+            }));
+            return message && !mainWindow;
         }
 
         [Fact]
         public void StartFromLinkOpensTheMainWindowForTheLink()
         {
             Start("trobot:abc");
-            WaitForMainWindow("Trobot - trobot:abc");
-            Assert.Contains("7--", Log());
+            WaitForMainWindow("Trobot - trobot:abc", "7--");
         }
 
         [Fact]
         public void StartWithNoArgumentOpensTheStandardMainWindow()
         {
             Start();
-            WaitForMainWindow("Trobot - Kontrol");
-            Assert.Contains("8--", Log());
+            WaitForMainWindow("Trobot - Kontrol", "8--");
         }
 
         [Fact]
         public void StartRegistersTheTrobotProtocol()
         {
             Start();
-            WaitForMainWindow("Trobot - Kontrol");
+            WaitForMainWindow("Trobot - Kontrol", "8--");
             string command = "\"" + Path.Combine(dir, "TRobot.exe") + "\" %1";
             Assert.True(WaitFor(() => "".Equals(ClassesRootValue("trobot", "URL Protocol"))
                 && command.Equals(ClassesRootValue(@"trobot\shell\open\command", ""))));
@@ -136,7 +154,7 @@ namespace TRobot.Tests
         public void LanguageComesFromTheSystemCulture()
         {
             Start("", "tr_TR.UTF-8");
-            WaitForMainWindow("Trobot - Kontrol");
+            WaitForMainWindow("Trobot - Kontrol", "8--");
             Assert.Matches(new Regex(@"5--\d\d\.\d\d\.\d{4} "), Log());
         }
 
@@ -157,7 +175,7 @@ namespace TRobot.Tests
             using (Process geckodriver = Run(Path.Combine(dir, "geckodriver"), "300"))
             {
                 Start();
-                WaitForMainWindow("Trobot - Kontrol");
+                WaitForMainWindow("Trobot - Kontrol", "8--");
                 Assert.False(File.Exists(Path.Combine(dir, "temp", "old.txt")));
                 Assert.True(geckodriver.WaitForExit(5000));
             }
@@ -214,7 +232,7 @@ namespace TRobot.Tests
                         zip.Save(Path.Combine(served, "trobot.186.zip"));
                     }
                     Start();
-                    WaitForMainWindow("Trobot - Kontrol");
+                    WaitForMainWindow("Trobot - Kontrol", "8--");
                 }
                 finally
                 {
