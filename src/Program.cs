@@ -18,13 +18,15 @@ namespace TRobot
             RegistryKey Key = Registry.ClassesRoot.OpenSubKey("trobot", true);
             if (Key != null)
             {
+                Key.Close();
                 Registry.ClassesRoot.DeleteSubKeyTree("trobot");
             }
             Key = Registry.ClassesRoot.CreateSubKey("trobot");
             Key.SetValue(String.Empty, "URL: trobot Protocol");
             Key.SetValue("URL Protocol", String.Empty);
-            Key = Key.CreateSubKey(@"shell\open\command");
-            Key.SetValue(String.Empty, "\"" + myAppPath + "\" %1");
+            RegistryKey CommandKey = Key.CreateSubKey(@"shell\open\command");
+            CommandKey.SetValue(String.Empty, "\"" + myAppPath + "\" %1");
+            CommandKey.Close();
             Key.Close();
         }
 
@@ -55,14 +57,14 @@ namespace TRobot
                 {
                     try
                     {
-                        File.Delete(tempDirectory.Replace(@"\temp", "") + @"\temp.txt");
+                        File.Delete(Application.StartupPath + @"\temp.txt");
                     }
                     catch { }
-                    File.Create(tempDirectory.Replace(@"\temp", "") + @"\temp.txt");
+                    File.Create(Application.StartupPath + @"\temp.txt").Close();
                 }
                 catch
                 {
-                    MessageBox.Show(lang.t1.Replace("#", tempDirectory.Replace(@"\temp", "")));
+                    MessageBox.Show(lang.t1.Replace("#", Application.StartupPath));
                     return;
                 }
                 foreach (string strFile in Directory.GetFiles(tempDirectory))
@@ -85,6 +87,7 @@ namespace TRobot
                     {
                         if (!String.IsNullOrEmpty(lang.duyuru.Trim()))
                         {
+                            MessageBox.Show(lang.duyuru);
                             Properties.Settings.Default.GuncellemeOkundu = true;
                             Properties.Settings.Default.Save();
                         }
@@ -184,14 +187,14 @@ namespace TRobot
                 {
                     MessageBox.Show(lang.t7);
                 }
+                using (ZipFile zip = ZipFile.Read(str_UpdatePath + "\\trobot.zip"))
+                {
+                    zip.ExtractAll(str_UpdatePath);
+                }
             }
             catch (Exception)
             {
                 return false;
-            }
-            using (ZipFile zip = ZipFile.Read(str_UpdatePath + "\\trobot.zip"))
-            {
-                zip.ExtractAll(str_UpdatePath);
             }
             try
             {

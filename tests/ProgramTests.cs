@@ -60,6 +60,7 @@ namespace TRobot.Tests
 
         void Start(string arguments = "", string language = "en_US.UTF-8")
         {
+            File.Delete(Path.Combine(dir, "temp", "log.txt"));
             var info = new ProcessStartInfo("mono", "TRobot.exe " + arguments) { UseShellExecute = false, WorkingDirectory = dir };
             info.EnvironmentVariables["HOME"] = Path.Combine(dir, "home");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -100,23 +101,25 @@ namespace TRobot.Tests
         }
 
         // Answers the message box with Return, again while it stands (a key pressed before it has the focus is lost);
-        // true when TRobot then ends without having opened its main window.
+        // it waits a second after each key and stops at the 6-- line, so that no xwininfo runs during the process scan.
+        // True when TRobot then ends without that line, before its main window.
         bool AnswerMessageAndEndWithoutMainWindow()
         {
-            bool message = false, mainWindow = false;
+            bool message = false;
             Assert.True(WaitFor(() =>
             {
-                string windows = Windows();
-                if (windows.Contains("\"OK\""))
+                if (trobot.HasExited || Log().Contains("6--"))
+                    return true;
+                if (Windows().Contains("\"OK\""))
                 {
                     message = true;
                     using (Process xdotool = Run("xdotool", "key Return"))
                         xdotool.WaitForExit();
+                    Thread.Sleep(1000);
                 }
-                mainWindow |= windows.Contains("\"Trobot - ");
-                return mainWindow || trobot.HasExited;
+                return false;
             }));
-            return message && !mainWindow;
+            return message && !Log().Contains("6--");
         }
 
         [Fact]
@@ -139,11 +142,10 @@ namespace TRobot.Tests
             Start();
             WaitForMainWindow("Trobot - Kontrol", "8--");
             string command = "\"" + Path.Combine(dir, "TRobot.exe") + "\" %1";
-            Assert.True(WaitFor(() => "".Equals(ClassesRootValue("trobot", "URL Protocol"))
-                && command.Equals(ClassesRootValue(@"trobot\shell\open\command", ""))));
+            Assert.Equal("", ClassesRootValue("trobot", "URL Protocol"));
+            Assert.Equal(command, ClassesRootValue(@"trobot\shell\open\command", ""));
         }
 
-        // Mono writes a key's values to disk some seconds after they are set.
         static object ClassesRootValue(string key, string name)
         {
             using (RegistryKey opened = Registry.ClassesRoot.OpenSubKey(key))
@@ -203,7 +205,7 @@ namespace TRobot.Tests
         }
 
         [Fact]
-        public void UpdateOfFiveThousandBytesOrMoreIsInstalledAndSmallerOneIsNot()
+        public void UpdateOfFiveThousandBytesOrMoreIsInstalledAndSmallerOrBrokenOneIsNot()
         {
             string served = Path.Combine(dir, "served");
             Directory.CreateDirectory(served);
@@ -232,6 +234,13 @@ namespace TRobot.Tests
                         zip.Save(Path.Combine(served, "trobot.186.zip"));
                     }
                     Start();
+                    WaitForMainWindow("Trobot - Kontrol", "8--");
+                    trobot.Kill();
+                    trobot.WaitForExit();
+
+                    File.WriteAllBytes(Path.Combine(served, "trobot.186.zip"), content);
+                    Start();
+                    Assert.False(AnswerMessageAndEndWithoutMainWindow());
                     WaitForMainWindow("Trobot - Kontrol", "8--");
                 }
                 finally
