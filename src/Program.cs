@@ -101,8 +101,7 @@ namespace TRobot
                             if (ff_version < 90 || ff_version > 93)
                             {
                                 MessageBox.Show(lang.t3);
-                                ProcessStartInfo pInfo;
-                                pInfo = new ProcessStartInfo(lang.t4);
+                                ProcessStartInfo pInfo = new ProcessStartInfo(lang.t4);
                                 pInfo.UseShellExecute = true;
                                 Process.Start(pInfo);
                                 return;
@@ -112,8 +111,7 @@ namespace TRobot
                     catch (Exception)
                     {
                         MessageBox.Show(lang.t3);
-                        ProcessStartInfo pInfo;
-                        pInfo = new ProcessStartInfo(lang.t4);
+                        ProcessStartInfo pInfo = new ProcessStartInfo(lang.t4);
                         pInfo.UseShellExecute = true;
                         Process.Start(pInfo);
                         return;
