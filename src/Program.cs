@@ -161,7 +161,6 @@ namespace TRobot
         static string str_UpdatePath = Path.Combine(Application.StartupPath, "temp\\update");
         private static Boolean ExeVersionKontrol()
         {
-            ProcessStartInfo pInfo;
             try
             {
                 File.AppendAllText(tempDirectory + "\\log.txt", "versiyon " + versiyon.ToString() + " - " + Environment.NewLine);
@@ -202,8 +201,7 @@ namespace TRobot
             { 
 
             }
-            pInfo = new ProcessStartInfo(Path.Combine(Application.StartupPath, "Trobot_Updater.exe"));
-            Process.Start(pInfo);
+            Process.Start(Path.Combine(Application.StartupPath, "Trobot_Updater.exe"));
             
             return true;
             
